@@ -67,6 +67,7 @@ namespace Alpha.Scrap.SessionManager
             //Si la respuesta del login es OK o pide captcha
             if (result.Code == RESPONSE_CODE.OK || result.Code == RESPONSE_CODE.LOGIN_REQUIRES_CAPTCHA)
             {
+                RemoveSession(asu);
                 Sessions.Add(new AfipSessionUnit(asuafip, Id ?? Guid.NewGuid().ToString())
                 {
                     CreationDate = DateTime.Now,

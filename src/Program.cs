@@ -40,7 +40,7 @@ namespace Alpha.Scrap.SessionManager
             .ConfigureLogging(logging =>
             {
                 logging.ClearProviders();
-                logging.SetMinimumLevel(LogLevel.Trace);
+                logging.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace);
             })
             .UseNLog();  // NLog: Setup NLog for Dependency injection
     }
