@@ -164,10 +164,7 @@ namespace SessionManager.Tests
             using (var another = new WebApplicationFactory<Startup>())
             {
                 another.CreateClient();
-                for (var i = 0; i < 50 && AfipSessionsManager.Sessions.Any(s => s.Cuit != CuitA); i++)
-                {
-                    await Task.Delay(100);
-                }
+                SpinWait.SpinUntil(() => AfipSessionsManager.Sessions.All(s => s.Cuit == CuitA), TimeSpan.FromSeconds(30));
             }
 
             Assert.Empty(await SessionsOf("20000000001"));
