@@ -15,6 +15,8 @@ namespace Alpha.Scrap.SessionManager
         private readonly ILogger<AfipSessionsManager> _logger;
         public static int RefreshFrequencyMinutes { get; internal set; }
         public static List<AfipSessionUnit> Sessions { get; internal set; } = new List<AfipSessionUnit>();
+        //Quien modifica Sessions la reemplaza bajo este lock, así quien la recorre no la ve cambiar
+        private static readonly object SessionsLock = new object();
         private Timer _timer = null;
 
         public AfipSessionsManager(ILogger<AfipSessionsManager> logger)
@@ -48,13 +50,16 @@ namespace Alpha.Scrap.SessionManager
             //Si la respuesta del login es OK o pide captcha
             if (result.Code == RESPONSE_CODE.OK || result.Code == RESPONSE_CODE.LOGIN_REQUIRES_CAPTCHA)
             {
-                Sessions.Add(new AfipSessionUnit(session, Id ?? Guid.NewGuid().ToString())
+                lock (SessionsLock)
                 {
-                    CreationDate = DateTime.Now,
-                    LastRefresh = DateTime.Now,
-                    Cuit = Cuit,
-                    LastKnownStatusCode = result.Code
-                });
+                    Sessions = Sessions.Append(new AfipSessionUnit(session, Id ?? Guid.NewGuid().ToString())
+                    {
+                        CreationDate = DateTime.Now,
+                        LastRefresh = DateTime.Now,
+                        Cuit = Cuit,
+                        LastKnownStatusCode = result.Code
+                    }).ToList();
+                }
             }
             return result;
         }
@@ -67,14 +72,17 @@ namespace Alpha.Scrap.SessionManager
             //Si la respuesta del login es OK o pide captcha
             if (result.Code == RESPONSE_CODE.OK || result.Code == RESPONSE_CODE.LOGIN_REQUIRES_CAPTCHA)
             {
-                RemoveSession(asu);
-                Sessions.Add(new AfipSessionUnit(asuafip, Id ?? Guid.NewGuid().ToString())
+                lock (SessionsLock)
                 {
-                    CreationDate = DateTime.Now,
-                    LastRefresh = DateTime.Now,
-                    Cuit = Cuit,
-                    LastKnownStatusCode = result.Code
-                });
+                    RemoveSession(asu);
+                    Sessions = Sessions.Append(new AfipSessionUnit(asuafip, Id ?? Guid.NewGuid().ToString())
+                    {
+                        CreationDate = DateTime.Now,
+                        LastRefresh = DateTime.Now,
+                        Cuit = Cuit,
+                        LastKnownStatusCode = result.Code
+                    }).ToList();
+                }
             }
             return result;
         }
@@ -85,7 +93,10 @@ namespace Alpha.Scrap.SessionManager
         /// <param name="TargetSession"></param>
         internal void RemoveSession(AfipSessionUnit TargetSession)
         {
-            Sessions = Sessions.Where(x => x.Id != TargetSession.Id).ToList();
+            lock (SessionsLock)
+            {
+                Sessions = Sessions.Where(x => x != TargetSession).ToList();
+            }
         }
 
         private void DoWork(object state)
@@ -93,28 +104,31 @@ namespace Alpha.Scrap.SessionManager
             _logger.LogInformation(string.Format("About to refresh sessiones, currently have: {0}", Sessions.Count));
             var i = 0;
 
-            while (i < Sessions.Count)
+            lock (SessionsLock)
             {
-                try
+                while (i < Sessions.Count)
                 {
-                    var asu = Sessions[i];
-                    _logger.LogInformation("Session refresh for: " + asu.Cuit);
-
-                    var result = asu.Refresh();
-
-                    if (result.Code != RESPONSE_CODE.OK)
+                    try
                     {
-                        _logger.LogError("Session refresh result wasn't OK; session will be removed from the manager. Serialized response: " + result.ToJson());
-                        Sessions.RemoveAt(i);
-                        i--;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    _logger.LogError(ex, "Ex while refreshing session");
-                }
+                        var asu = Sessions[i];
+                        _logger.LogInformation("Session refresh for: " + asu.Cuit);
 
-                i++;
+                        var result = asu.Refresh();
+
+                        if (result.Code != RESPONSE_CODE.OK)
+                        {
+                            _logger.LogError("Session refresh result wasn't OK; session will be removed from the manager. Serialized response: " + result.ToJson());
+                            RemoveSession(asu);
+                            i--;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "Ex while refreshing session");
+                    }
+
+                    i++;
+                }
             }
         }
 

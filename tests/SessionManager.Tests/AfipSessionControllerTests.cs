@@ -142,13 +142,15 @@ namespace SessionManager.Tests
         [Fact]
         public async Task RemoveSessions_ByCuitAndById()
         {
-            await Get("Login?Cuit=" + CuitA + "&Password=clave1");
+            await Get("Login?Cuit=" + CuitA + "&Password=clave1&Id=rm");
+            await Get("Login?Cuit=" + CuitB + "&Password=clave2&Token=123456&Id=rm");
             Assert.Equal("Session removed!", await Message("RemoveSessionByCuit?Cuit=" + CuitA));
             Assert.Equal("Found no sessions for CUIT: " + CuitA, await Message("RemoveSessionByCuit?Cuit=" + CuitA));
+            // Only that CUIT's session goes, not another one under the same Id
+            Assert.Single(await SessionsOf(CuitB));
 
-            await Get("Login?Cuit=" + CuitA + "&Password=clave1&Id=rm-a");
-            Assert.Equal("Removed 1 sessions!", await Message("RemoveSessionsById?Id=rm-a"));
-            Assert.Equal("No sessions available! Filtered by ID: rm-a", await Message("RemoveSessionsById?Id=rm-a"));
+            Assert.Equal("Removed 1 sessions!", await Message("RemoveSessionsById?Id=rm"));
+            Assert.Equal("No sessions available! Filtered by ID: rm", await Message("RemoveSessionsById?Id=rm"));
         }
 
         [Fact]
