@@ -51,9 +51,7 @@ namespace Alpha.Scrap.SessionManager
                     ms.Position = 0;
                     ms.Read(bytes, 0, bytes.Length);
 
-                    string base64String = Convert.ToBase64String(bytes);
-
-                    return base64String;
+                    return Convert.ToBase64String(bytes);
                 }
             }
         }
@@ -66,9 +64,7 @@ namespace Alpha.Scrap.SessionManager
 
                 using (var ms = new MemoryStream(bytes))
                 {
-                    var cc = (System.Net.CookieContainer)new BinaryFormatter().Deserialize(ms);
-
-                    Afip.Af.Cookie = cc;
+                    Afip.Af.Cookie = (System.Net.CookieContainer)new BinaryFormatter().Deserialize(ms);
                 }
             }
             catch
