@@ -64,40 +64,40 @@ namespace Alpha.Scrap.SessionManager.Controllers
             }
 
             //AHORA, USANDO LA SESSION DE ALGUNA MANERA, TE PEGO UN GET 
-            var x = session.Afip.selectAppAfip(Service);
+            var appResponse = session.Afip.selectAppAfip(Service);
 
             //ESTE ES EL ESCENARIO DONDE AFIP PERDIO EL LOGIN (FALTAN COOKIES)
-            if (x.Response.Code == RESPONSE_CODE.MISSING_COOKIES)
+            if (appResponse.Response.Code == RESPONSE_CODE.MISSING_COOKIES)
             {
                 var msg = "Something went wrong while getting app " + Service + " for CUIT " + Cuit + ".";
-                _logger.LogError(msg + ", response: " + JsonConvert.SerializeObject(x));
+                _logger.LogError(msg + ", response: " + JsonConvert.SerializeObject(appResponse));
 
-                return StatusCode(200, new ApiResponseWrapper<ResponseAfip>(msg, HttpStatusCode.Unauthorized, x.Response));
+                return StatusCode(200, new ApiResponseWrapper<ResponseAfip>(msg, HttpStatusCode.Unauthorized, appResponse.Response));
             }
 
             //LA RESPUESTA FUE TODA MAL
-            if (x.Response.Code != RESPONSE_CODE.OK)
+            if (appResponse.Response.Code != RESPONSE_CODE.OK)
             {
                 //Si está seteado killonfail, debo borrar la sesion
                 if (KillOnFail)
                 {
                     var msg = "Something went wrong while getting app " + Service + " for CUIT " + Cuit + ". This is consider fatal, hence the session used will be deleted.";
-                    _logger.LogError(msg + ", response: " + JsonConvert.SerializeObject(x));
+                    _logger.LogError(msg + ", response: " + JsonConvert.SerializeObject(appResponse));
                     SessionManager.RemoveSession(session);
 
-                    return StatusCode(200, new ApiResponseWrapper<ResponseAfip>(msg, HttpStatusCode.InternalServerError, x.Response));
+                    return StatusCode(200, new ApiResponseWrapper<ResponseAfip>(msg, HttpStatusCode.InternalServerError, appResponse.Response));
                 }
                 else
                 {
                     var msg = "Something went wrong while getting app " + Service + " for CUIT " + Cuit + ".";
-                    _logger.LogError(msg + ", response: " + JsonConvert.SerializeObject(x));
+                    _logger.LogError(msg + ", response: " + JsonConvert.SerializeObject(appResponse));
 
-                    return StatusCode(200, new ApiResponseWrapper<ResponseAfip>(msg, HttpStatusCode.InternalServerError, x.Response));
+                    return StatusCode(200, new ApiResponseWrapper<ResponseAfip>(msg, HttpStatusCode.InternalServerError, appResponse.Response));
                 }
             }
             else //EL RESPONSE ES OK. DEVUELVO ESTE RESULTADO
             {
-                return StatusCode(200, new ApiResponseWrapper<ResponseAppAfip>("OK", HttpStatusCode.OK, x));
+                return StatusCode(200, new ApiResponseWrapper<ResponseAppAfip>("OK", HttpStatusCode.OK, appResponse));
             }
         }
 
